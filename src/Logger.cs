@@ -68,7 +68,7 @@ namespace MsraConsole
                 logFile = value;
                 // A bare file name is placed next to the executable; an empty name falls back to
                 // "MsraConsole.loc" there.
-                if (string.IsNullOrEmpty(Path.GetDirectoryName(logFile)))
+                if (string.IsNullOrEmpty(logFile) || string.IsNullOrEmpty(Path.GetDirectoryName(logFile)))
                 {
                     if (string.IsNullOrEmpty(logFile))
                     {                       

@@ -87,8 +87,8 @@ namespace MsraConsole
                     CommandLineArgs();
                 }
 
-                // DoRunHidden is read in init(), which runs inside RunConsole, so here it is still
-                // false unless set earlier.
+                // Reads DoRunHidden and InvitationTargetPath before they are used below.
+                init();
                 if (doRunHidden)
                 {
                     NativeMethods.ShowWindow(NativeMethods.GetConsoleWindow(), NativeMethods.SW_HIDE);
@@ -187,8 +187,8 @@ namespace MsraConsole
 
         private static bool ConsoleCtrlHandler(NativeMethods.CtrlTypes ctrlType)
         {
-            // CTRL_BREAK is not in this list, so it returns true without shutting down.
             if (ctrlType == NativeMethods.CtrlTypes.CTRL_C_EVENT ||
+                ctrlType == NativeMethods.CtrlTypes.CTRL_BREAK_EVENT ||
                 ctrlType == NativeMethods.CtrlTypes.CTRL_CLOSE_EVENT ||
                 ctrlType == NativeMethods.CtrlTypes.CTRL_LOGOFF_EVENT ||
                 ctrlType == NativeMethods.CtrlTypes.CTRL_SHUTDOWN_EVENT)
