@@ -74,8 +74,8 @@ namespace MsraConsole
                     {
                         string valueString;
                         // The stored command starts the program with -q, so an autostarted
-                        // instance hides its console.
-                        valueString = appDirectory + "\\" + appName + " -q";
+                        // instance hides its console; the path is quoted as it may hold spaces.
+                        valueString = "\"" + appDirectory + "\\" + appName + "\" -q";
                         myKey.SetValue(appName, valueString);
                     }
                 }
@@ -84,6 +84,7 @@ namespace MsraConsole
                     // Passing false means a missing value is ignored instead of throwing.
                     myKey.DeleteValue(appName, false);
                 }
+                myKey.Close();
             }
             else
             {
@@ -203,12 +204,17 @@ namespace MsraConsole
         public void ImportPublicKey(string RemoteName)
         {
             string keyFilePath = null;
+            StreamReader SR = null;
             try
             {
                 keyFilePath = Properties.Settings.Default.ViewerKeyPath + "\\" + RemoteName + ".txt";
-                StreamReader SR = new StreamReader(keyFilePath);
+                SR = new StreamReader(keyFilePath);
 
                 cspp.KeyContainerName = keyName;
+                if (rsa != null)
+                {
+                    rsa.Dispose();
+                }
                 rsa = new RSACryptoServiceProvider(cspp);
                 string key = SR.ReadToEnd();
                 rsa.FromXmlString(key);
@@ -227,12 +233,21 @@ namespace MsraConsole
                 {
                     Logger.Log("Import key - full key pair");
                 }
-
-                SR.Close();
             }
             catch (Exception er)
             {
                 Logger.Log("error import public key from: " + keyFilePath + Environment.NewLine + er.Message);
+                // No key is left after a failed import, so the next encryption cannot use the
+                // previous viewer's key.
+                if (rsa != null)
+                {
+                    rsa.Dispose();
+                    rsa = null;
+                }
+            }
+            finally
+            {
+                if (SR != null) { SR.Close(); }
             }
         }
 
@@ -242,6 +257,12 @@ namespace MsraConsole
         /// </summary>
         public void EncryptSecureStringToFile(SecureString inString, string encryptedFile)
         {
+            if (rsa == null)
+            {
+                Logger.Log("Error encrypt file: " + encryptedFile + Environment.NewLine + "no viewer key imported");
+                return;
+            }
+
             RijndaelManaged rmCrypto = new RijndaelManaged();
             rmCrypto.KeySize = 256;
             // A 256-bit block is Rijndael, not AES, so the reader must use Rijndael with a 32-byte

@@ -144,19 +144,22 @@ namespace MsraConsole
 
         public static void FlushLog()
         {
-            if (writer != null)
+            lock (locker)
             {
-                try
+                if (writer != null)
                 {
-                    writer.Flush();
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine("error flush log : " + e.Message.ToString());
-                    // The writer is dropped after a failed flush so the next write opens a new
-                    // one.
-                    if (writer != null){
-                        writer = null;
+                    try
+                    {
+                        writer.Flush();
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("error flush log : " + e.Message.ToString());
+                        // The writer is dropped after a failed flush so the next write opens a new
+                        // one.
+                        if (writer != null){
+                            writer = null;
+                        }
                     }
                 }
             }
@@ -177,20 +180,28 @@ namespace MsraConsole
                 if (writer != null)
                 {
                     writer.Dispose();
+                    writer = null;
                 }
             }
         }
 
         /// <summary>
-        /// Flushes and drops the writer; the next Log after this opens the file again.
+        /// Flushes and closes the writer; the next Log after this opens the file again.
         /// </summary>
         public static void Close()
         {
             Log("closing logfile : " + logFile);
-            if (writer != null)
+            lock (locker)
             {
-                FlushLog();
-                writer = null;
+                if (writer != null)
+                {
+                    FlushLog();
+                    if (writer != null)
+                    {
+                        writer.Dispose();
+                    }
+                    writer = null;
+                }
             }
         }
     }

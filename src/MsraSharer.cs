@@ -178,7 +178,8 @@ namespace MsraConsole
         public void StartSessionWithRandomPassword()
         {
             string sKeyExt = ".txt";
-            string[] viewerKeysFilenames = null;
+            // Stays empty when the folder cannot be read, so the session still starts.
+            string[] viewerKeysFilenames = new string[0];
 
             try
             {

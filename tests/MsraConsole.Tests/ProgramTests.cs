@@ -44,6 +44,12 @@ namespace MsraConsole.Tests
             Assert.Contains(" : empty name", ReadShared(logFile));
         }
 
+        /// <summary>
+        /// Read through Registry.GetValue: under Mono a key handle stops seeing changes once another
+        /// handle on the same key is closed.
+        /// </summary>
+        private const string RunKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
+
         [Fact]
         public void AutostartAddsKeepsAndRemovesTheRunValue()
         {
@@ -51,17 +57,17 @@ namespace MsraConsole.Tests
             using (RegistryKey run = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run"))
             {
                 run.DeleteValue("MsraConsole.exe", false);
-                commonFunction.SetToWindowsAutoStart(true);
-                Assert.Equal(ExeDirectory + "\\MsraConsole.exe -q", run.GetValue("MsraConsole.exe"));
-
-                run.SetValue("MsraConsole.exe", "kept");
-                commonFunction.SetToWindowsAutoStart(true);
-                Assert.Equal("kept", run.GetValue("MsraConsole.exe"));
-
-                commonFunction.SetToWindowsAutoStart(false);
-                Assert.Null(run.GetValue("MsraConsole.exe"));
-                commonFunction.SetToWindowsAutoStart(false);
             }
+            commonFunction.SetToWindowsAutoStart(true);
+            Assert.Equal("\"" + ExeDirectory + "\\MsraConsole.exe\" -q", Registry.GetValue(RunKey, "MsraConsole.exe", null));
+
+            Registry.SetValue(RunKey, "MsraConsole.exe", "kept");
+            commonFunction.SetToWindowsAutoStart(true);
+            Assert.Equal("kept", Registry.GetValue(RunKey, "MsraConsole.exe", null));
+
+            commonFunction.SetToWindowsAutoStart(false);
+            Assert.Null(Registry.GetValue(RunKey, "MsraConsole.exe", null));
+            commonFunction.SetToWindowsAutoStart(false);
         }
 
         [Fact]

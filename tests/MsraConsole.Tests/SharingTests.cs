@@ -39,6 +39,7 @@ namespace MsraConsole.Tests
             {
                 File.WriteAllText(Path.Combine(dir, "bob.txt"), bob.ToXmlString(false));
                 File.WriteAllText(Path.Combine(dir, "carol.TXT"), bob.ToXmlString(false));
+                File.WriteAllText(Path.Combine(dir, "dave.txt"), "not a key");
                 msra = new Msra();
                 msra.RunMsra(dir);
 
@@ -46,6 +47,7 @@ namespace MsraConsole.Tests
                 Assert.Equal(50, password.Length);
                 Assert.Equal(password, Password("bob", bob));
                 Assert.False(File.Exists(Path.Combine(dir, Environment.MachineName + "--carol.enc")));
+                Assert.False(File.Exists(Path.Combine(dir, Environment.MachineName + "--dave.enc")));
                 using (Viewer viewer = new Viewer(Port(), "bob", password))
                 {
                     Answer(JoinMessage + "bob", DialogResult.Yes);
@@ -55,7 +57,7 @@ namespace MsraConsole.Tests
         }
 
         [Fact]
-        public void RunMsraLogsAMissingViewerKeyPathAndOffersNoSession()
+        public void RunMsraLogsAMissingViewerKeyPathAndStillOffersTheSession()
         {
             string missing = Path.Combine(dir, "missing");
             Properties.Settings.Default["ViewerKeyPath"] = missing;
@@ -63,7 +65,7 @@ namespace MsraConsole.Tests
             msra.RunMsra(dir);
 
             Assert.Equal(1, CountInLog("Exception StartSessionWithRandomPassword reading files from path: " + missing));
-            Assert.False(File.Exists(InvitationFile));
+            Assert.True(Accepts(Port()));
         }
 
         [Fact]
