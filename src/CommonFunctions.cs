@@ -275,11 +275,11 @@ namespace MsraConsole
             // The symmetric key is wrapped with PKCS#1 v1.5 padding (OAEP is off); a 2048-bit key
             // gives a 256-byte result.
             byte[] encryptedSymmetricKey = rsa.Encrypt(rmCrypto.Key, false);
-            byte[] encryptedSymmetricIV = new byte[4];
+            byte[] encryptedKeyLen = new byte[4];
             byte[] encryptedIVLen = new byte[4];
 
             int lKey = encryptedSymmetricKey.Length;
-            encryptedSymmetricIV = BitConverter.GetBytes(lKey);
+            encryptedKeyLen = BitConverter.GetBytes(lKey);
 
             int lIV = rmCrypto.IV.Length;
             encryptedIVLen = BitConverter.GetBytes(lIV);
@@ -294,7 +294,7 @@ namespace MsraConsole
             {
                 FileStream outFStream = new FileStream(fileName, FileMode.Create);
 
-                outFStream.Write(encryptedSymmetricIV, 0, 4);
+                outFStream.Write(encryptedKeyLen, 0, 4);
                 outFStream.Write(encryptedIVLen, 0, 4);
                 outFStream.Write(encryptedSymmetricKey, 0, lKey);
                 outFStream.Write(rmCrypto.IV, 0, lIV);

@@ -20,9 +20,9 @@ namespace MsraConsole
 
         static Logger()
         {
-            Intitalize();
+            Initialize();
         }
-        private static void Intitalize()
+        private static void Initialize()
         {
             DoLogToFile = Properties.Settings.Default.DoLogToFile;
             LogfileName = Properties.Settings.Default.LogFileName;
