@@ -275,16 +275,12 @@ namespace MsraConsole
             // The symmetric key is wrapped with PKCS#1 v1.5 padding (OAEP is off); a 2048-bit key
             // gives a 256-byte result.
             byte[] encryptedSymmetricKey = rsa.Encrypt(rmCrypto.Key, false);
-            byte[] encryptedKeyLen = new byte[4];
-            byte[] encryptedIVLen = new byte[4];
 
             int lKey = encryptedSymmetricKey.Length;
-            encryptedKeyLen = BitConverter.GetBytes(lKey);
+            byte[] encryptedKeyLen = BitConverter.GetBytes(lKey);
 
             int lIV = rmCrypto.IV.Length;
-            encryptedIVLen = BitConverter.GetBytes(lIV);
-
-            string fileName = encryptedFile;
+            byte[] encryptedIVLen = BitConverter.GetBytes(lIV);
 
             // Create the streams used for encryption. 
             Stream inStream = null;
@@ -292,7 +288,7 @@ namespace MsraConsole
 
             try
             {
-                FileStream outFStream = new FileStream(fileName, FileMode.Create);
+                FileStream outFStream = new FileStream(encryptedFile, FileMode.Create);
 
                 outFStream.Write(encryptedKeyLen, 0, 4);
                 outFStream.Write(encryptedIVLen, 0, 4);
@@ -302,12 +298,9 @@ namespace MsraConsole
                 csEncrypt = new CryptoStream(outFStream, encryptor, CryptoStreamMode.Write);
 
                 int data;
-                long bytesIn = 0;
                 // 256 / 8 = 32 bytes are read per pass, matching the cipher block size.
                 int blockSizeBytes = rmCrypto.BlockSize / 8;
                 byte[] buffer = new byte[blockSizeBytes];
-
-                long lBytesProcessed = 0;
 
                 inStream = GenerateStreamFromString(inString);
 
@@ -316,11 +309,7 @@ namespace MsraConsole
                 do
                 {
                     data = inStream.Read(buffer, 0, blockSizeBytes);
-                    bytesIn += data;
                     csEncrypt.Write(buffer, 0, data);
-
-                    lBytesProcessed = lBytesProcessed + (long)blockSizeBytes;
-
                 } while (data > 0);
 
                 // FlushFinalBlock adds the PKCS7 padding and writes the last block; without it the

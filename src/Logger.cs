@@ -28,7 +28,7 @@ namespace MsraConsole
             LogfileName = Properties.Settings.Default.LogFileName;
             MaxLogfileSizeToTrimMB = Properties.Settings.Default.MaxLogfileSizeToTrimMB;
             // Console output only when running in an interactive session.
-            DoConsoleWriteln = Environment.UserInteractive ? true : false;
+            DoConsoleWriteln = Environment.UserInteractive;
 
             if (File.Exists(logFile))
             {
@@ -138,7 +138,7 @@ namespace MsraConsole
             }
             catch (Exception e)
             {
-                Console.WriteLine("error write to log : " + e.Message.ToString());
+                Console.WriteLine("error write to log : " + e.Message);
             }
         }
 
@@ -154,7 +154,7 @@ namespace MsraConsole
                     }
                     catch (Exception e)
                     {
-                        Console.WriteLine("error flush log : " + e.Message.ToString());
+                        Console.WriteLine("error flush log : " + e.Message);
                         // The writer is dropped after a failed flush so the next write opens a new
                         // one.
                         if (writer != null){

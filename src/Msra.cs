@@ -25,7 +25,7 @@ namespace MsraConsole
         public void RunMsra(string InvitationTargetPath)
         {
             MsraSharer sharer = new MsraSharer();
-            string SharerName = System.Environment.MachineName.ToString();
+            string SharerName = System.Environment.MachineName;
             // The invite file name is only set when the machine name is non-empty.
             if (!String.IsNullOrEmpty(SharerName))
             {

@@ -32,7 +32,7 @@ namespace MsraConsole
             invitationTargetPath = Properties.Settings.Default.InvitationTargetPath;
             viewerKeyPath = Properties.Settings.Default.ViewerKeyPath;
             attendeeLimit = Properties.Settings.Default.AttendeeLimit;
-            sharerName =  System.Environment.MachineName.ToString();
+            sharerName =  System.Environment.MachineName;
         }
 
         #region Properties
@@ -65,7 +65,7 @@ namespace MsraConsole
             DialogResult result = MessageBox.Show("Attendee remote connection attempt from : " + pAttendee.RemoteName, "Click yes if you agree to share your Desktop", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (result == DialogResult.Yes)
             {
-                pAttendee.ControlLevel = RDPCOMAPILib.CTRL_LEVEL.CTRL_LEVEL_VIEW;
+                pAttendee.ControlLevel = CTRL_LEVEL.CTRL_LEVEL_VIEW;
                 Logger.Log("Attendee connected: " + pAttendee.RemoteName);
                 IsConnected = true;
             }
@@ -101,7 +101,7 @@ namespace MsraConsole
             Logger.Log("ControlLevel change request: " + RequestedLevel.ToString());
             // Only the view and interactive levels are handled; any other requested level is
             // ignored and leaves the current level.
-            if (RequestedLevel == CTRL_LEVEL.CTRL_LEVEL_VIEW | RequestedLevel == CTRL_LEVEL.CTRL_LEVEL_INTERACTIVE)
+            if (RequestedLevel == CTRL_LEVEL.CTRL_LEVEL_VIEW || RequestedLevel == CTRL_LEVEL.CTRL_LEVEL_INTERACTIVE)
             {
                 IRDPSRAPIAttendee pAttendee = pObjAttendee as IRDPSRAPIAttendee;
                 if (RequestedLevel == CTRL_LEVEL.CTRL_LEVEL_INTERACTIVE)

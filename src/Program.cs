@@ -94,7 +94,7 @@ namespace MsraConsole
                     NativeMethods.ShowWindow(NativeMethods.GetConsoleWindow(), NativeMethods.SW_HIDE);
                 }
 
-                string SharerName = System.Environment.MachineName.ToString();
+                string SharerName = System.Environment.MachineName;
                 if (!String.IsNullOrEmpty(SharerName))
                 {
                     inviteFileName = invitationTargetPath + "\\" + SharerName + ".xml";
