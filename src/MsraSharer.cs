@@ -8,12 +8,12 @@ using RDPCOMAPILib;
 
 namespace MsraConsole
 {
+    /// <summary>
+    /// Owns one Windows Desktop Sharing session; writes the encrypted password files and asks
+    /// the local user to accept each viewer.
+    /// </summary>
     partial class MsraSharer : IDisposable
     {
-        /// <summary>
-        /// Owns one Windows Desktop Sharing session; writes the encrypted password files and asks
-        /// the local user to accept each viewer.
-        /// </summary>
         private string inviteFileName;
         private string invitationTargetPath;
         private string viewerKeyPath;

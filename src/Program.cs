@@ -25,12 +25,12 @@ namespace MsraConsole
         {
             public delegate bool HandlerRoutine(CtrlTypes CtrlType);
 
+            /// <summary>
+            /// These numbers are the control event codes passed by Windows; 3 and 4 are not
+            /// used for console events.
+            /// </summary>
             public enum CtrlTypes
             {
-                /// <summary>
-                /// These numbers are the control event codes passed by Windows; 3 and 4 are not
-                /// used for console events.
-                /// </summary>
                 CTRL_C_EVENT = 0,
                 CTRL_BREAK_EVENT,
                 CTRL_CLOSE_EVENT,
